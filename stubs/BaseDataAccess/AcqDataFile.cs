@@ -115,7 +115,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 Device = (string)e.Attribute("device"),
                 Name = (string)e.Attribute("name"),
                 Description = (string)e.Attribute("description") ?? "",
-                Time = (double?)e.Attribute("time") ?? 0.0,
+                Time = xName == "time" ? 0.0 : (double)e.Attribute("time"),
                 X = Doubles(e, xName),
                 Y = Floats(e, yName),
             };

@@ -577,7 +577,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                     psetApse, psetSpectrum, sourceChromatogram, backgroundSpectrum, (int)peakIndex);
                 IBDASpecData[] specData =
                     ((IBDAReadSpectra) m_BaseDataAccess).ReadSpectrum(bdaPeakSpecFilter);
-                specArr = m_SpectrumInfo.ConvertFromBdaSpecDataArray(specData);
+                specArr = m_SpectrumInfo.ConvertFromBdaSpecDataArray(specData, false);
             }
             return specArr;
         }

@@ -1071,6 +1071,30 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             return spectrumObjects.ToArray();
         }
 
+        private ISpectrum GetFinalSpectrumObject(IBDASpecData specData, bool skipEmptySpectra)
+        {
+            if (specData == null || (skipEmptySpectra && specData.TotalDataPoints == 0))
+            {
+                return null;
+            }
+
+            bool isICPDataFile = (specData as BDASpecData).XSpecificData != null;
+            int totalDataPoints;
+            ISpectrum spectrum = CreateSpectrumObject(isICPDataFile, specData, out totalDataPoints);
+            FillSpectrumDescription(specData, ref spectrum);
+
+            //convert out of standard units if necessary
+            m_UnitConverterMgrRef.ConvertExtractedObjectToAppUnits((IConvertibleValueContainer)spectrum);
+
+            //Perform device delay adjustment
+            if (m_bDelayUsed)
+            {
+                PSetDeviceDelayInfo deviceDelayInfo = new PSetDeviceDelayInfo(specData.DeviceType, specData.OrdinalNumber, m_CurrentDelay);
+                ((FXDataBase)spectrum).AdjustToDelay(deviceDelayInfo);
+            }
+            return spectrum;
+        }
+
         private ISpectrum CreateSpectrumObject(bool isICPDataFile, IBDASpecData specData, out int totalDataPoints)
         {
             Trace.WriteLineIf(CGC.TS.TraceVerbose, Tm.Start);
