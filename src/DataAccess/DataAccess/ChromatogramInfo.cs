@@ -638,7 +638,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             DataUnit scanRangeDataUnit = bdaScanRange.DataUnit;
 
             if (((m_bDelayUsed == true) && (m_CurrentDelay != 0.0)) ||
-                (scanRangeDataUnit != DataUnit.Seconds))
+                (scanRangeDataUnit != DataUnit.Minutes))
             {
                 //do the clone only if we have to adjust
                 psetChrom = psetChrom.Clone();
@@ -716,6 +716,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 }
                 progressPercentage = 0;
                 m_ParentRef.NotifyFunctionProgress(ProgressStage.Start, Resources.Starting, progressPercentage);
+                CUF.Validate(extractParamSet);
 
                 IPSetExtractChrom extractApp = ConvertToStdUnitsAndZeroDelay(extractParamSet);
 
