@@ -482,7 +482,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             return d;
         }
 
-        /// <summary>The per-point arrays at each m/z, from the first scan that has it; the element names of its time segment.</summary>
+        /// <summary>The per-point arrays at each m/z, from the first scan that has it; the element names of its time segment at those m/z.</summary>
         private XSpecificData IcpData(List<AcqScan> scans, double[] x)
         {
             var points = x.Select(mz => scans.Where(s => s.Mz.Contains(mz)).Select(s => new { s, i = Array.IndexOf(s.Mz, mz) }).First()).ToArray();
@@ -492,7 +492,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 DetectorModeArrayInfo = points.Select(p => p.s.Detector[p.i]).ToArray(),
                 RejectionFlagArrayInfo = points.Select(p => p.s.Rejected[p.i]).ToArray(),
                 StandardDeviationArray = points.Select(p => p.s.Sd[p.i]).ToArray(),
-                NameArrayInfo = GetElementNameCollection(scans[0].Segment),
+                NameArrayInfo = GetElementNameCollection(scans[0].Segment).Where(kv => x.Contains(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value),
             };
         }
 
@@ -534,11 +534,13 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
         public IBDASpecData ReadSpectrum(int rowIndex, bool bMassUnits, DesiredMSStorageType desiredStorageMode)
         {
+            AcqScan scan = m_File.Scans[rowIndex];
             BDASpecFilter f = new BDASpecFilter
             {
-                SpectrumType = SpecType.MS, MassUnits = bMassUnits, DesiredMSStorageType = desiredStorageMode, ScanIds = new[] { m_File.Scans[rowIndex].Id },
+                SpectrumType = SpecType.MS, MassUnits = bMassUnits, DesiredMSStorageType = desiredStorageMode, ScanIds = new[] { scan.Id },
+                IonPolarityFilter = IonPolarity.AgnosticPolarity,
             };
-            return ReadSpectrum(f)[0];
+            return MSSpec(f, ToScanFilter(f), new List<AcqScan> { scan });
         }
 
         /// <summary>The spectrum of a chromatogram peak: its apex scan, or its scans from start to end averaged,
