@@ -406,11 +406,17 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             {
                 string deviceName = f.DeviceName + f.OrdinalNumber;
                 List<AcqTrace> uv = m_File.UVSpectra.Where(t => t.Device == deviceName && InAny(f.ScanRange, t.Time)).OrderBy(t => t.Time).ToList();
-                return (each ? uv.Select(t => new List<AcqTrace> { t }) : new[] { uv }).Select(g => UVSpec(f, g)).ToArray();
+                return Groups(uv, each).Select(g => UVSpec(f, g)).ToArray();
             }
             ScanFilter sf = ToScanFilter(f);
             List<AcqScan> scans = Select(sf);
-            return (each ? scans.Select(s => new List<AcqScan> { s }) : new[] { scans }).Select(g => MSSpec(f, sf, g)).ToArray();
+            return Groups(scans, each).Select(g => MSSpec(f, sf, g)).ToArray();
+        }
+
+        /// <summary>One group a scan, or one group of all the scans; none without scans.</summary>
+        private static IEnumerable<List<T>> Groups<T>(List<T> scans, bool each)
+        {
+            return each ? scans.Select(s => new List<T> { s }) : scans.Count == 0 ? new List<T>[0] : new[] { scans };
         }
 
         private static ScanFilter ToScanFilter(BDASpecFilter f)
@@ -563,11 +569,14 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 peakRange = new MinMaxRange(apex, apex);
             }
             f.ScanRange = new[] { peakRange };
-            BDASpecData d = (BDASpecData)ReadSpectrum(f)[0];
+            IBDASpecData[] found = ReadSpectrum(f);
+            if (found.Length == 0)
+                return found;
+            BDASpecData d = (BDASpecData)found[0];
             bool designated = p.BackgroundSource == BackgroundSourceType.DesignatedScanRange || p.BackgroundSource == BackgroundSourceType.DesignatedSpectra;
-            if (designated && IsSet(p.BackgroundRtRange))
+            IBDASpecData[] backgrounds = designated && IsSet(p.BackgroundRtRange) ? ReadSpectrum(f, p.BackgroundRtRange, null) : new IBDASpecData[0];
+            foreach (IBDASpecData background in backgrounds)
             {
-                BDASpecData background = (BDASpecData)ReadSpectrum(f, p.BackgroundRtRange, null)[0];
                 for (int i = 0; i < d.XArray.Length; i++)
                 {
                     int j = Array.BinarySearch(background.XArray, d.XArray[i]);
