@@ -64,7 +64,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
         internal XYData Copy(FXDataBase owner)
         {
             XYData c = new XYData(owner);
-            c.SetData((double[])m_X.Clone(), (float[])m_Y.Clone(), m_X.Length, MeasuredRange);
+            c.SetData((double[])m_X.Clone(), (float[])m_Y.Clone(), m_X.Length, null);
             c.m_AccumTime = m_AccumTime;
             c.m_DetectorMode = m_DetectorMode;
             c.XSamplingType = XSamplingType;
@@ -77,7 +77,6 @@ namespace Agilent.MassSpectrometry.DataAnalysis
         public double XUncertainty { get; set; }
         public UncertaintyType UncertaintyType { get; set; }
         public IXYLimits Limits { get; private set; }
-        public IRange MeasuredRange { get; private set; }
         public IDataUnits DataUnits { get { return m_Owner.DataUnits; } }
 
         public void SetData(double[] xArray, float[] yArray, int totalDataPoints, IRange measuredRange)
@@ -86,7 +85,6 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             m_Y = new float[totalDataPoints];
             Array.Copy(xArray, m_X, totalDataPoints);
             Array.Copy(yArray, m_Y, totalDataPoints);
-            MeasuredRange = measuredRange;
             Limits.Capacity = Limits.Count = totalDataPoints;
         }
 
@@ -208,16 +206,10 @@ namespace Agilent.MassSpectrometry.DataAnalysis
         {
             Name = name;
             VariationName = variationName;
-            Version = version;
-            Author = author;
-            Parameters = parameters;
         }
 
         public string Name { get; private set; }
         public string VariationName { get; private set; }
-        public string Version { get; private set; }
-        public string Author { get; private set; }
-        public List<IParameterSet> Parameters { get; private set; }
     }
 
     /// <summary>The algorithms that made a data object, the inputs' steps first.</summary>
