@@ -222,7 +222,6 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
     public class PSetExtractChromIcp : PSetExtractChrom, IPSetExtractChromIcp
     {
-        public PSetExtractChromIcp() : this(null) { }
         public PSetExtractChromIcp(PSetExtractChromIcp source) : base(source) { }
         public DataValueType YDataValueType { get { return Get("YDataValueType", DataValueType.IonAbundance); } set { Set("YDataValueType", value); } }
         public override IPSetExtractChrom Clone() { return new PSetExtractChromIcp(this); }
@@ -359,7 +358,6 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
     public class PSetExtractSpectrumIcp : PSetExtractSpectrum, IPSetExtractSpectrumIcp
     {
-        public PSetExtractSpectrumIcp() : this(null) { }
         public PSetExtractSpectrumIcp(PSetExtractSpectrumIcp source) : base(source) { }
         public DataValueType YDataValueType { get { return Get("YDataValueType", DataValueType.IonAbundance); } set { Set("YDataValueType", value); } }
         public override IPSetExtractSpectrum Clone() { return new PSetExtractSpectrumIcp(this); }
