@@ -147,6 +147,19 @@ namespace CoreDataAccess.Tests
                 IRange time = spectrum.Description.OverallAcqTimeRange;
                 Assert.Equal(DataUnit.Seconds, time.DataUnit);
                 Assert.Equal(new[] { 6.6, 12.6 }, new[] { Math.Round(time.Start, 6), Math.Round(time.End, 6) });
+
+                // a read after a UV read with the diode array's delay takes the MS delay again
+                da.UpdateDelayInformation(new PSetDeviceDelayInfo(DeviceType.DiodeArrayDetector, 1, 0.05));
+                IReadSpectra reader = dataAccess;
+                PSetExtractSpectrum uv = new PSetExtractSpectrum { SpectrumType = SpecType.UV, UVDeviceName = "DAD", OrdinalNumber = 1 };
+                PSetRangeCollection ranges = new PSetRangeCollection();
+                ranges.Ranges.Add(new MinMaxRange(0.15, 0.25));
+                reader.ReadSpectrum(uv);
+                Assert.Equal(12.6, Math.Round(reader.ReadSpectrum(Pset(0, 1), new PSetPeakSpectrumExtraction(), new PSetPeakID(), ranges).Single().Description.OverallAcqTimeRange.Start, 6));
+                reader.ReadSpectrum(uv);
+                Assert.Equal(6.6, Math.Round(reader.ReadSpectrum(SpecType.MS, new[] { 1 }).Single().Description.OverallAcqTimeRange.Start, 6));
+                reader.ReadSpectrum(uv);
+                Assert.Equal(6.6, Math.Round(reader.ReadSpectrum(0, true).Description.OverallAcqTimeRange.Start, 6));
             }
         }
 

@@ -311,6 +311,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 }
                 // Validate and create BDA structure (with units and precision of standard technical units).
                 IBDASpecFilter specFilterClone = BaseConverter.ConvertPSetSpectrumNoClone(psetClone);
+                m_CurrentDelay = m_UnitConverterMgrRef.GetDelay(m_bMSSpectrum, specFilterClone.DeviceName + specFilterClone.OrdinalNumber.ToString(), out m_bDelayUsed);
 
                 IRange firstRange = null;
                 IRange secondRange = null;
@@ -380,6 +381,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
                 // Call stored data access to fill in data structure.
                 specDataArray = ((IBDAReadSpectra)m_BaseDataAccessRef).ReadSpectrum(specFilter);
+                m_CurrentDelay = m_UnitConverterMgrRef.GetDelay(m_bMSSpectrum, null, out m_bDelayUsed);
 
                 ISpectrum[] outputSpectra = ConvertFromBdaSpecDataArray(specDataArray, false);
 
@@ -455,6 +457,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             try
             {
                 m_bMSSpectrum = true;
+                m_CurrentDelay = m_UnitConverterMgrRef.GetDelay(m_bMSSpectrum, null, out m_bDelayUsed);
 
                 IBDASpecData specData = ((IBDAReadSpectra)m_BaseDataAccessRef).ReadSpectrum(rowIndex, bMassUnits, desiredStorageMode);
                 ISpectrum spectrumObject = ConvertFromBdaSpecData(specData);
@@ -1346,8 +1349,8 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                     int accumTimeArrayCount = accumTimeArray.Length;
                     int detectorModeArrayCount = detectorModeArray.Length;
                     int rejectionFlagArrayCount = rejectionFlagArray.Length;
-                    if ((xArrayCount != accumTimeArrayCount) &&
-                        (xArrayCount != detectorModeArrayCount) &&
+                    if ((xArrayCount != accumTimeArrayCount) ||
+                        (xArrayCount != detectorModeArrayCount) ||
                         (xArrayCount != rejectionFlagArrayCount))
                     {
                         throw new InvalidDataException(Resources.Arrays_Are_Not_Of_Equal_Size);
@@ -1838,7 +1841,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             }
 
             if (backgroundType == BackgroundSourceType.PeakStartWithApexWidth ||
-                backgroundType == BackgroundSourceType.ApexWithPeakEndWidth)
+                backgroundType == BackgroundSourceType.SameAsPeakSourceTimeRange)
             {
                 if (baselineStart < 0 || baselineWidthStart < 0)
                 {
@@ -1864,19 +1867,20 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                     if (previousPeak != null)
                     {
                         resultAttributes = previousPeak as IResultAttributes;
+                        double previousBaselineWidthEnd = -1;
 
                         if (resultAttributes.HasValue(ResultAttribute.BaseLineWidthEnd))
                         {
-                            baselineWidthEnd = (double)resultAttributes.Value(ResultAttribute.BaseLineWidthEnd);
+                            previousBaselineWidthEnd = (double)resultAttributes.Value(ResultAttribute.BaseLineWidthEnd);
                         }
 
-                        if (baselineWidthEnd < 0)
+                        if (previousBaselineWidthEnd < 0)
                         {
                             potentialPreviousPeakBaselineWidthEnd = previousPeak.EndX;
                         }
-                        else if (baselineWidthEnd >= 0)
+                        else if (previousBaselineWidthEnd >= 0)
                         {
-                            potentialPreviousPeakBaselineWidthEnd = baselineWidthEnd;
+                            potentialPreviousPeakBaselineWidthEnd = previousBaselineWidthEnd;
                         }
                     }
 
@@ -1922,19 +1926,20 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                     if (nextPeak != null)
                     {
                         resultAttributes = nextPeak as IResultAttributes;
+                        double nextBaselineStart = -1;
 
                         if (resultAttributes.HasValue(ResultAttribute.BaseLineStart))
                         {
-                            baselineStart = (double)resultAttributes.Value(ResultAttribute.BaseLineStart);
+                            nextBaselineStart = (double)resultAttributes.Value(ResultAttribute.BaseLineStart);
                         }
 
-                        if (baselineStart < 0)
+                        if (nextBaselineStart < 0)
                         {
                             potentialNextPeakBaselineWidthStart = nextPeak.StartX;
                         }
-                        else if (baselineStart >= 0)
+                        else if (nextBaselineStart >= 0)
                         {
-                            potentialNextPeakBaselineWidthStart = baselineStart;
+                            potentialNextPeakBaselineWidthStart = nextBaselineStart;
                         }
                     }
 

@@ -932,7 +932,10 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             {
                 bool delayUsed;
                 double delay = GetDelay(bMSDevice, deviceDisplayName, out delayUsed);
-                m_UnitConverterDelayed.CurrentDelayTime = delay;
+                if (null != m_UnitConverterDelayed)
+                {
+                    m_UnitConverterDelayed.CurrentDelayTime = delay;
+                }
                 double retValue = ConvertToDefChromUnits(delay, inputValue);
                 if (delayUsed)
                 {
