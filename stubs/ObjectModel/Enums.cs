@@ -1,5 +1,5 @@
 // Stand-in for the enums of the maker's object-model and base-data-access assemblies (not to be had):
-// the members that the first commit and its callers name.
+// the members that the library and its callers name.
 namespace Agilent.MassSpectrometry
 {
     public enum SpecType { Unspecified, MS, TOFMS, UV, WavelengthMajorSpectrum, IntensityMajorSpectrum }

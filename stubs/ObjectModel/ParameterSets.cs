@@ -1,5 +1,5 @@
 // Stand-in for the parameter sets of the maker's object-model assembly (not to be had): the members the
-// first commit uses, plus the public constructors and setters a caller needs to state a job's input.
+// library uses, plus the public constructors and setters a caller needs to state a request.
 using System;
 using System.Collections;
 using System.Collections.Generic;
