@@ -332,8 +332,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 bdaSpecFilter.SpectrumType = psetSpec.SpectrumType;
                 bdaSpecFilter.ExtractByCycle = psetSpec.ExtractByCycle;
                 bdaSpecFilter.ScanIds = psetSpec.ScanIds.ToArray();
-                BDASpecFilter bdaSpecFilter_ = bdaSpecFilter as BDASpecFilter;
-                bdaSpecFilter_.ScanMethodNumber = (int)psetSpec.ScanMethodNumber;
+                (bdaSpecFilter as BDASpecFilter).ScanMethodNumber = (int)psetSpec.ScanMethodNumber;
                 bdaSpecFilter.AverageSpectrum = psetSpec.AverageSpectrum;
                 bdaSpecFilter.DeviceName = psetSpec.UVDeviceName;
                 bdaSpecFilter.OrdinalNumber = psetSpec.OrdinalNumber;
@@ -388,8 +387,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 bdaSpecFilter.SpectrumType = psetSpec.SpectrumType;
                 bdaSpecFilter.ExtractByCycle = psetSpec.ExtractByCycle;
                 bdaSpecFilter.ScanIds = psetSpec.ScanIds.ToArray();
-                BDASpecFilter bdaSpecFilter_ = bdaSpecFilter as BDASpecFilter;
-                bdaSpecFilter_.ScanMethodNumber = (int)psetSpec.ScanMethodNumber;
+                (bdaSpecFilter as BDASpecFilter).ScanMethodNumber = (int)psetSpec.ScanMethodNumber;
                 bdaSpecFilter.AverageSpectrum = psetSpec.AverageSpectrum;
                 bdaSpecFilter.DeviceName = psetSpec.UVDeviceName;
                 bdaSpecFilter.OrdinalNumber = psetSpec.OrdinalNumber;
@@ -413,8 +411,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             }
             else if (psetSpec is PSetExtractSpectrumLw)
             {
-                IBDASpecFilter specFilter_ = (psetSpec as PSetExtractSpectrumLw).BDASpecFilter;
-                pset = new PSetExtractSpectrumLw(specFilter_);
+                pset = new PSetExtractSpectrumLw((psetSpec as PSetExtractSpectrumLw).BDASpecFilter);
             }
             else
             {
@@ -583,7 +580,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             return iBDAPeakSpecFilter;
         }
 
-        static internal void ConvertAPSEParamtersNoClone(IPSetPeakSpectrumExtraction apseParameters, IChromPeak peak, out IBDAPeakSpecFilter peakSpecFilter, out IBDAPeak bdaPeak)
+        static internal void ConvertAPSEParametersNoClone(IPSetPeakSpectrumExtraction apseParameters, IChromPeak peak, out IBDAPeakSpecFilter peakSpecFilter, out IBDAPeak bdaPeak)
         {
             peakSpecFilter = ConvertPsetPeakSpectrumExtraction(apseParameters);
             bdaPeak = null;

@@ -920,7 +920,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
         /// <param name="deviceDisplayName">Non MS device display name.</param>
         /// <param name="inputValue">The input value.</param>
         /// <returns>The converted value.</returns>
-        public double ConvertToInternalChromChromUnitsAndDelay(bool bMSDevice, string deviceDisplayName, double inputValue)
+        public double ConvertToInternalChromUnitsAndDelay(bool bMSDevice, string deviceDisplayName, double inputValue)
         {
             double oldDelay = 0;
             if (null != m_UnitConverterDelayed)

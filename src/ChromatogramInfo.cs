@@ -83,6 +83,8 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
             DataUnit xDataUnit = DataUnit.Unknown;
             DataValueType xValueType = DataValueType.Unknown;
+            DataUnit yDataUnit = DataUnit.Unknown;
+            DataValueType yValueType = DataValueType.Unknown;
             string yDataTypeName = null;
             bool bYIsCounts = false;
             ChromType chromType = 0;
@@ -129,10 +131,10 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 }
 
                 // determine and set y axis info
-                inChromData.GetYAxisInfo(ref xDataUnit, ref xValueType, ref yDataTypeName);
+                inChromData.GetYAxisInfo(ref yDataUnit, ref yValueType, ref yDataTypeName);
 
-                iDataUnits.YUnit = xDataUnit;
-                iDataUnits.YValueType = xValueType;
+                iDataUnits.YUnit = yDataUnit;
+                iDataUnits.YValueType = yValueType;
                 ((IXYData)cgram).DataUnits = iDataUnits;
                 cgramFxBase.SubYValueLabel = yDataTypeName;
 

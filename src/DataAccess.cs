@@ -108,8 +108,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
         bool IDataAccess.OpenDataFile(string fileName)
         {
-            IDataAccess thisLocal = (IDataAccess) this;
-            return thisLocal.OpenDataFile(fileName, true);
+            return ((IDataAccess)this).OpenDataFile(fileName, true);
         }
 
         bool IDataAccess.OpenDataFile(string fileName, bool bOptimizeFileHandling)
@@ -572,8 +571,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             lock (_lock)
             {
                 ValidateFileOpen();
-                IBDAConversion thisLocal = (IBDAConversion) this;
-                IBDAPeakSpectrumParameters bdaPeakSpecFilter = thisLocal.ToBdaPeakSpectrumParameters(
+                IBDAPeakSpectrumParameters bdaPeakSpecFilter = ((IBDAConversion)this).ToBdaPeakSpectrumParameters(
                     psetApse, psetSpectrum, sourceChromatogram, backgroundSpectrum, (int)peakIndex);
                 IBDASpecData[] specData =
                     ((IBDAReadSpectra) m_BaseDataAccess).ReadSpectrum(bdaPeakSpecFilter);
@@ -817,7 +815,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             lock (_lock)
             {
                 ValidateFileOpen();
-                double internalInputValue = m_UnitConverterMgr.ConvertToInternalChromChromUnitsAndDelay(true, string.Empty, inputValue);
+                double internalInputValue = m_UnitConverterMgr.ConvertToInternalChromUnitsAndDelay(true, string.Empty, inputValue);
                 ret = ((IBDAActuals)m_BaseDataAccess).GetActuals(internalInputValue);
             }
             return ret;

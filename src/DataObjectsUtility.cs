@@ -81,7 +81,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             }
         }
 
-        public static void SetMSDetails(UnitConverterMgr UnitConverterMgrRef, MSOverallScanRecordInfo overallScanRecInfo, MSStorageMode msStorageMode, ref IMSDetails msDetails)
+        public static void SetMSDetails(UnitConverterMgr unitConverterMgrRef, MSOverallScanRecordInfo overallScanRecInfo, MSStorageMode msStorageMode, ref IMSDetails msDetails)
         {
             if (msDetails == null) 
             {
@@ -103,7 +103,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
             msDetails.MZOfInterest = BaseConverter.ConvertBaseRangeCollectionWithClone(overallScanRecInfo.MzOfInterestRanges);
             RangeCollection mzOfInterestRange = msDetails.MZOfInterest;
-            UnitConverterMgrRef.SetUnitsPrecisionAndType(ref mzOfInterestRange, DataUnit.Mz, DataValueType.MzFragments);
+            unitConverterMgrRef.SetUnitsPrecisionAndType(ref mzOfInterestRange, DataUnit.Mz, DataValueType.MzFragments);
 
             msDetails.MSStage = (int) overallScanRecInfo.MSLevel;  //MSLevel is same as MSStage.
             msDetails.MSStorageMode = msStorageMode;
@@ -115,9 +115,9 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             msDetails.IsCollisionEnergyFromAcqMethod = overallScanRecInfo.IsCEAssignedFromAcqMethod;
             msDetails.IsFragmentorVoltageFromAcqMethod = overallScanRecInfo.IsFVAssignedFromAcqMethod;
 
-            bool isIonPolarityFilteredOn, isIonizationModeFilteredOn, isFragmentorFilteredOn, isCollisionEnergyFilteredOn, abc,def;
+            bool isIonPolarityFilteredOn, isIonizationModeFilteredOn, isFragmentorFilteredOn, isCollisionEnergyFilteredOn;
 
-            overallScanRecInfo.GetFilteredOnDetails(out isIonPolarityFilteredOn, out isIonizationModeFilteredOn, out isFragmentorFilteredOn, out isCollisionEnergyFilteredOn, out abc, out def);
+            overallScanRecInfo.GetFilteredOnDetails(out isIonPolarityFilteredOn, out isIonizationModeFilteredOn, out isFragmentorFilteredOn, out isCollisionEnergyFilteredOn, out _, out _);
 
             msDetails.FilteredOnIonPolarity = isIonPolarityFilteredOn;
             msDetails.FilteredOnIonizationMode = isIonizationModeFilteredOn;

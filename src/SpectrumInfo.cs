@@ -193,7 +193,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
                 IBDAPeakSpecFilter bdaPeakSpecFilter = null;
                 IBDAPeak bdaPeak = null;
-                BaseConverter.ConvertAPSEParamtersNoClone(apseParameters, null, out bdaPeakSpecFilter, out bdaPeak);
+                BaseConverter.ConvertAPSEParametersNoClone(apseParameters, null, out bdaPeakSpecFilter, out bdaPeak);
 
 
                 if (psetSpectrum.SpectrumType == SpecType.UV)
@@ -522,16 +522,16 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 double minX = iSpecData.XArray[0];
                 double maxX = iSpecData.XArray[iSpecData.XArray.Length - 1];
 
-                MinMaxRange bdaMaterMassRange = iSpecData.MeasuredMassRange as MinMaxRange;
+                MinMaxRange measuredMassRange = iSpecData.MeasuredMassRange as MinMaxRange;
 
-                if (bdaMaterMassRange.Min >= minX)
+                if (measuredMassRange.Min >= minX)
                 {
-                    bdaMaterMassRange.Min = minX - double.Epsilon;
+                    measuredMassRange.Min = minX - double.Epsilon;
                 }
 
-                if (bdaMaterMassRange.Max <= maxX)
+                if (measuredMassRange.Max <= maxX)
                 {
-                    bdaMaterMassRange.Max = maxX + double.Epsilon;
+                    measuredMassRange.Max = maxX + double.Epsilon;
                 }
             }
 
@@ -1672,7 +1672,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 {
                     IMassSpecDescription msSpecDescription = null;
                     IMSDetails msSpecDetails = null;
-                    int langLevel = 0;
+                    int msLevel = 0;
                     int limitsIndex = 0;
 
                     BackgroundSourceType backgroundType = BackgroundSourceType.None;
@@ -1682,10 +1682,10 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                         msSpecDescription = spectrumObjects[specCounter].Description as IMassSpecDescription;
                         msSpecDetails = msSpecDescription.MSDetails;
 
-                        langLevel = msSpecDetails.MSStage;
-                        limitsIndex = langLevel - 1;
+                        msLevel = msSpecDetails.MSStage;
+                        limitsIndex = msLevel - 1;
                         backgroundType = apseParameters.MsBackgroundSource;
-                        if (langLevel == 2)
+                        if (msLevel == 2)
                             backgroundType = apseParameters.MsMsBackgroundSource;
                     }
                     else

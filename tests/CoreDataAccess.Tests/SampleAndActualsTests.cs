@@ -73,7 +73,7 @@ namespace CoreDataAccess.Tests
                 ((IDataAccess)dataAccess).SetUnitValue(new PSetUnits { ChromXValueUnitType = DataUnit.Seconds });
                 Assert.Equal(410.0, (double)actuals.GetActuals(15).Tables[0].Rows[0]["Value"], 6);
                 // without acquisition meta data (a closed file) the conversion refuses, whether or not the delay can be set
-                Assert.Throws<InvalidOperationException>(() => new UnitConverterMgr().ConvertToInternalChromChromUnitsAndDelay(true, string.Empty, 15));
+                Assert.Throws<InvalidOperationException>(() => new UnitConverterMgr().ConvertToInternalChromUnitsAndDelay(true, string.Empty, 15));
             }
         }
     }
