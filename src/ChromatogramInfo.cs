@@ -228,7 +228,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                     {
                         IAlgorithmInfo smoothAlgorithmInfo =
                             new AlgorithmInfo("Smooth", "InfoOnly", "1.0.0.0",
-                            "Agilent Technologies, Inc.", new List<IParameterSet>());
+                            CGC.AUTHOR_NAME, new List<IParameterSet>());
 
                         UpdateProcessingHistoryInfoOnly(cgram, smoothAlgorithmInfo);
                     }

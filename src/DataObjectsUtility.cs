@@ -139,7 +139,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 }
             }
 
-            IAlgorithmInfo algorithmInfo = new AlgorithmInfo(name, variationName, "1.0", "Agilent Technologies, Inc.", listRequestBases);
+            IAlgorithmInfo algorithmInfo = new AlgorithmInfo(name, variationName, CGC.ALGORITHM_VERSION, CGC.AUTHOR_NAME, listRequestBases);
 
             return algorithmInfo;
         }

@@ -543,7 +543,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
             if ((backgroundRangeArray != null) && (backgroundRangeArray.Length > 0))
             {
-                IAlgorithmInfo algorithmInfo = new AlgorithmInfo("Subtract", "InfoOnly", "1.0.0.0", "Agilent Technologies, Inc.", new List<IParameterSet>());
+                IAlgorithmInfo algorithmInfo = new AlgorithmInfo("Subtract", "InfoOnly", "1.0.0.0", CGC.AUTHOR_NAME, new List<IParameterSet>());
                 UpdateProcessingHistoryInfoOnly(spectrum, algorithmInfo);
             }
 
