@@ -32,7 +32,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 int count = rangeArray.Count;
                 for (int i = 0; i < count; ++i)
                 {
-                    IRange range = rangeArray[i] as IRange;
+                    IRange range = rangeArray[i];
                     collection.Add(range.Clone());
                 }
             }
@@ -52,7 +52,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 int count = rangeArray.Count;
                 for (int i = 0; i < count; ++i)
                 {
-                    IRange range = rangeArray[i] as IRange;
+                    IRange range = rangeArray[i];
                     range.DataUnit = unit;
                     range.DataValueType = dvType;
                     range.PrecisionDigits = digits;
@@ -332,7 +332,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 bdaSpecFilter.SpectrumType = psetSpec.SpectrumType;
                 bdaSpecFilter.ExtractByCycle = psetSpec.ExtractByCycle;
                 bdaSpecFilter.ScanIds = psetSpec.ScanIds.ToArray();
-                (bdaSpecFilter as BDASpecFilter).ScanMethodNumber = (int)psetSpec.ScanMethodNumber;
+                (bdaSpecFilter as BDASpecFilter).ScanMethodNumber = psetSpec.ScanMethodNumber;
                 bdaSpecFilter.AverageSpectrum = psetSpec.AverageSpectrum;
                 bdaSpecFilter.DeviceName = psetSpec.UVDeviceName;
                 bdaSpecFilter.OrdinalNumber = psetSpec.OrdinalNumber;
@@ -387,7 +387,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 bdaSpecFilter.SpectrumType = psetSpec.SpectrumType;
                 bdaSpecFilter.ExtractByCycle = psetSpec.ExtractByCycle;
                 bdaSpecFilter.ScanIds = psetSpec.ScanIds.ToArray();
-                (bdaSpecFilter as BDASpecFilter).ScanMethodNumber = (int)psetSpec.ScanMethodNumber;
+                (bdaSpecFilter as BDASpecFilter).ScanMethodNumber = psetSpec.ScanMethodNumber;
                 bdaSpecFilter.AverageSpectrum = psetSpec.AverageSpectrum;
                 bdaSpecFilter.DeviceName = psetSpec.UVDeviceName;
                 bdaSpecFilter.OrdinalNumber = psetSpec.OrdinalNumber;

@@ -243,7 +243,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                     if (null != precision)
                     {
                         displayPrecisionType = precision.PrecisionType;
-                        digits = (int)precision.Digits;
+                        digits = precision.Digits;
                     }
                     else
                     {
@@ -279,7 +279,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 if (null != precision)
                 {
                     prectype = precision.PrecisionType;
-                    digits = (int)precision.Digits;
+                    digits = precision.Digits;
                 }
                 else
                 {
@@ -323,17 +323,17 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                     if (null != precision)
                     {
                         prectype = precision.PrecisionType;
-                        digits = (int)precision.Digits;
+                        digits = precision.Digits;
                     }
                     else
                     {
                         throw new ArgumentNullException(Resources.Precision_Not_Found);
                     }
 
-                    (range as IUnitsAndPrecision).DataUnit = unit;
-                    (range as IUnitsAndPrecision).DataValueType = dvType;
-                    (range as IUnitsAndPrecision).PrecisionDigits = digits;
-                    (range as IUnitsAndPrecision).PrecisionType = prectype;
+                    range.DataUnit = unit;
+                    range.DataValueType = dvType;
+                    range.PrecisionDigits = digits;
+                    range.PrecisionType = prectype;
                 }
                 else
                 {
@@ -467,13 +467,13 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
             if (!range.IsEmpty()) // check if we have any units in the parameter array
             {
-                if ((range as IUnitsAndPrecision).DataUnit == DataUnit.Minutes)
+                if (range.DataUnit == DataUnit.Minutes)
                 {
                     return; // early exit since an assignment is not needed
                 }
 
                 // units are not the same even though there is range data
-                if ((range as IUnitsAndPrecision).DataUnit != m_PSetUnits.ChromXValueUnitType)
+                if (range.DataUnit != m_PSetUnits.ChromXValueUnitType)
                 {
                     throw new ArgumentException(Resources.Data_Access_Units_And_Range_Units_Do_Not_Match);
                 }
@@ -497,8 +497,8 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                     m_UnitConverterDelayed.CurrentDelayTime = oldDelay; // restore delay
                 }
             }
-            (range as IUnitsAndPrecision).DataUnit = DataUnit.Minutes;
-            (range as IUnitsAndPrecision).DataValueType = DataValueType.RetentionTime;
+            range.DataUnit = DataUnit.Minutes;
+            range.DataValueType = DataValueType.RetentionTime;
         }
 
         /// <summary>
@@ -607,7 +607,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 return ranges; // early exit. No conversion needed, no need to make a copy, no delay to apply
             }
 
-            RangeCollection c = (RangeCollection)ranges.Clone();
+            RangeCollection c = ranges.Clone();
 
             // conversion occurs even when no delay is to be used to be sure desired output units are enforced
             ConvertToDefChromUnits(delay, ref c);
@@ -642,12 +642,12 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 delay = 0.0; // do no apply any delay we were directed to ignore it
             }
 
-            if (((range as IUnitsAndPrecision).DataUnit == DataUnit.Minutes) && (0.0 == delay))
+            if ((range.DataUnit == DataUnit.Minutes) && (0.0 == delay))
             {
                 return range; // early exit. No conversion needed, no need to make a copy, no delay to apply
             }
             
-            IRange r = (IRange)range.Clone();
+            IRange r = range.Clone();
 
             // conversion occurs even when no delay is to be used to be sure desired output units are enforced
             ConvertToDefChromUnits(delay, ref r);

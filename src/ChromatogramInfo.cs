@@ -138,7 +138,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 ((IXYData)cgram).DataUnits = iDataUnits;
                 cgramFxBase.SubYValueLabel = yDataTypeName;
 
-                IFXArrayStore iXYArrays = ((IFXData)cgram).XYStore as IFXArrayStore;
+                IFXArrayStore iXYArrays = cgram.XYStore as IFXArrayStore;
                 double[] xArray = chromData.XArray;
                 float[] yArray = chromData.YArray;
 
@@ -176,15 +176,15 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 bool isSpecChromType = BaseUtilities.IsSpectrumBasedChromType(chromData.ChromatogramType);
                 if (isSpecChromType)
                 {
-                    ((IXYStore)((IFXData)cgram).XYStore).XSamplingType = XSamplingType.CentroidedPointListTime;
+                    cgram.XYStore.XSamplingType = XSamplingType.CentroidedPointListTime;
                 }
                 else
                 {
-                    ((IXYStore)((IFXData)cgram).XYStore).XSamplingType = XSamplingType.ContinuousTime;
+                    cgram.XYStore.XSamplingType = XSamplingType.ContinuousTime;
                 }
 
-                ((IXYLimits)((IFXData)cgram).Limits).Capacity = totalDataPoints;
-                ((IXYLimits)((IFXData)cgram).Limits).Count = totalDataPoints;
+                cgram.Limits.Capacity = totalDataPoints;
+                cgram.Limits.Count = totalDataPoints;
 
                 // set the default drawing mode:  the x and y values should be internally saved.
                 DrawingMode drawMode = DrawingMode.Auto;
@@ -216,7 +216,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                         paramSetApp, excludeParamSet);
 
                 XYProcessingHistory.CreateAndFillProcessingHistory(algoInfo,
-                                                        iChromDesc, (IFXData)cgram);
+                                                        iChromDesc, cgram);
 
                 // check for smoothing
                 if (inChromData != null &&
@@ -247,7 +247,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                                         chromData.OrdinalNumber,
                                         m_CurrentDelay);
 
-                    ((FXDataBase)(Chromatogram)cgram).AdjustToDelay((IPSetDeviceDelayInfo)deviceDelayInfo);
+                    ((Chromatogram)cgram).AdjustToDelay(deviceDelayInfo);
                 }
 
                 return cgram;
@@ -535,16 +535,16 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                         else if (chromType == ChromType.BpcTimeSegment)
                         {
                             msChromDesc.ScanSegmentNumber =
-                                new CenterWidthRange((double)overallScanRecInfo.MethodNumber,
+                                new CenterWidthRange(overallScanRecInfo.MethodNumber,
                                                      0.0);
                             msChromDesc.TimeSegmentNumber =
-                                new CenterWidthRange((double)overallScanRecInfo.TimeSegmentID,
+                                new CenterWidthRange(overallScanRecInfo.TimeSegmentID,
                                                      0.0);
                         }
                         else
                         {
                             msChromDesc.ScanSegmentNumber =
-                                new CenterWidthRange((double)overallScanRecInfo.MethodNumber,
+                                new CenterWidthRange(overallScanRecInfo.MethodNumber,
                                                      0.0);
                         }
                     }
@@ -689,7 +689,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                                                     inDescription, inFXDataList, cgram);
 
             // set the info only flag so that it isn't applied again
-            ((IFXData)cgram).XYProcessingHistory.InfoOnly = true;
+            cgram.XYProcessingHistory.InfoOnly = true;
 
         }
 
@@ -754,7 +754,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                     for (int i = 0; i < numChroms; i++)
                     {
                         double calculatedPercentage = 90.0 + ((double)(i)
-                                                / (double)numChroms * 10.0);
+                                                / numChroms * 10.0);
 
                         int newProgressPercentage = (int)(calculatedPercentage + 0.5);
 

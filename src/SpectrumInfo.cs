@@ -75,7 +75,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             ISpectrum[] spectrumObjects = null;
             try
             {
-                if (((IPSetExtractSpectrum)psetSpectrum).SpectrumType == SpecType.UV)
+                if (psetSpectrum.SpectrumType == SpecType.UV)
                 {
                     m_bMSSpectrum = false;
                     List<string> deviceNameList = null;
@@ -894,7 +894,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             bdaSpecFilter.ScanIds = psetSpectrum.ScanIds.ToArray();
 
             BDASpecFilter bdaSpecFilterClone = bdaSpecFilter as BDASpecFilter;
-            bdaSpecFilterClone.ScanMethodNumber = (int)psetSpectrum.ScanMethodNumber;
+            bdaSpecFilterClone.ScanMethodNumber = psetSpectrum.ScanMethodNumber;
 
             // Extended properities (UV Support)
             bdaSpecFilter.AverageSpectrum = psetSpectrum.AverageSpectrum;
@@ -921,11 +921,11 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             IDescription description = spectrum.Description;
             
             List<IFXData> dataObjects = new List<IFXData>();
-            dataObjects.Add((IFXData)spectrum);
+            dataObjects.Add(spectrum);
 
-            XYProcessingHistory.CreateAndFillProcessingHistory(algorithmInfo, description, dataObjects, (IFXData)spectrum); 
+            XYProcessingHistory.CreateAndFillProcessingHistory(algorithmInfo, description, dataObjects, spectrum); 
 
-            ((IFXData)spectrum).XYProcessingHistory.InfoOnly = true;
+            spectrum.XYProcessingHistory.InfoOnly = true;
         }
 
         private void GetAllDeviceInfoForUVSpectra(ref List<string> deviceNameList, ref List<long> ordinalNumberList)
@@ -1155,7 +1155,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 }
 
                 // ODS - Augment the work of the ODS adapter, update the spectrum information.
-                IFXArrayStore lwStore = (((IFXData)spec).XYStore) as IFXArrayStore;
+                IFXArrayStore lwStore = spec.XYStore as IFXArrayStore;
 
                 double[] xArray = null;
                 if (isUVSpectrum == false)
@@ -1208,7 +1208,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                     XSamplingType xSamplingType = specDataClass.FileXSamplingType;
                     DataObjectsUtility.FillRawDataInfo(isUVSpectrum, xSamplingType, ref lwStore, xArray, yArray, measuredMassRange, totalDataPoints);
                 }
-                IXYLimits limits = ((IFXData)spec).Limits;
+                IXYLimits limits = spec.Limits;
                 limits.Capacity = totalDataPoints;
                 limits.Count = totalDataPoints;
 
@@ -1364,8 +1364,8 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                         nominalMass = kvp.Key;
 
                         IIcpMsPeak peak = new IcpMsPeak();
-                        ((IPeak)peak).Label = ((IMsPeak)peak).TargetCpdIonSpecies = kvp.Value;
-                        ((IPeak)peak).CenterX = nominalMass;
+                        peak.Label = peak.TargetCpdIonSpecies = kvp.Value;
+                        peak.CenterX = nominalMass;
 
                         indexOfNominalMass = Array.IndexOf(xArray, nominalMass);
                         if (indexOfNominalMass < 0)
@@ -1376,8 +1376,8 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
                         peak.AccumulationTime = accumTimeArray[indexOfNominalMass];
                         peak.IonDetectorMode = detectorModeArray[indexOfNominalMass];
-                        ((IPeak)peak).Height = yArray[indexOfNominalMass];
-                        ((IPeak)peak).MaxY = yArray[indexOfNominalMass];
+                        peak.Height = yArray[indexOfNominalMass];
+                        peak.MaxY = yArray[indexOfNominalMass];
                         peak.RejectionFlag = rejectionFlagArray[indexOfNominalMass];
 
                         iPeaks.Add(peak);
@@ -1544,7 +1544,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
                     IAlgorithmInfo algorithmInfo = DataObjectsUtility.CreateAlgorithmInfo(algorithmName, algorithmNamespace, originalPsetToRecord);
 
-                    XYProcessingHistory.CreateAndFillProcessingHistory(algorithmInfo, pSpecDescription, (IFXData)iSpectrum);
+                    XYProcessingHistory.CreateAndFillProcessingHistory(algorithmInfo, pSpecDescription, iSpectrum);
                 }
             }
             catch (Exception exc)
