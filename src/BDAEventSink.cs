@@ -1,5 +1,3 @@
-using System;
-
 namespace Agilent.MassSpectrometry.DataAnalysis
 {
     /// <summary>

@@ -1,7 +1,4 @@
 using System;
-using System.Collections.Generic;
-
-using BaseDataAccess = Agilent.MassSpectrometry.DataAnalysis;
 
 namespace Agilent.MassSpectrometry.DataAnalysis
 {
@@ -419,7 +416,6 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             }
             if (sourceSpectra != null || specDesc != null)
             {
-                XYData spec = sourceSpectra.XYStore as XYData;
                 pset.SpectrumType = specDesc.SpecType;
                 if (pset.SpectrumType == SpecType.WavelengthMajorSpectrum || pset.SpectrumType == SpecType.IntensityMajorSpectrum)
                 {

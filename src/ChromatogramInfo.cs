@@ -93,16 +93,13 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
             try
             {
-                bYIsCounts = false;
                 bdaChromFilter = (paramSet as PSetExtractChromLw).BDAChromFilter;
                 bYIsCounts = bdaChromFilter.YValueInCounts;
                 chromType = bdaChromFilter.ChromatogramType;
-                chromSubType = 0;
                 chromSubType = bdaChromFilter.ChromatogramSubType;
                 BDAChromData inChromData = chromData as BDAChromData;
 
-                MSOverallScanRecordInfo overallScanRecInfo;
-                overallScanRecInfo = inChromData.MSOverallScanRecordInformation;
+                MSOverallScanRecordInfo overallScanRecInfo = inChromData.MSOverallScanRecordInformation;
 
                 isICPDataFile = inChromData.IsICPData;
                 bool suppressNegativeYValue = false;
@@ -187,8 +184,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 cgram.Limits.Count = totalDataPoints;
 
                 // set the default drawing mode:  the x and y values should be internally saved.
-                DrawingMode drawMode = DrawingMode.Auto;
-                ((IXYData)cgram).DefaultDrawingMode = drawMode;
+                ((IXYData)cgram).DefaultDrawingMode = DrawingMode.Auto;
 
                 // set the default suppress negative Y values
                 ((IXYData)cgram).DefaultSuppressNegativeYValues
@@ -208,12 +204,10 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                                              ref cgram,
                                              ref iChromDesc);
 
-                IPSetExtractChrom paramSetApp = paramSet;
-
                 IAlgorithmInfo algoInfo = DataObjectsUtility.CreateAlgorithmInfo(
                         "ExtractChrom",
                         "Extract " + chromType.ToString() + "Chromatogram",
-                        paramSetApp, excludeParamSet);
+                        paramSet, excludeParamSet);
 
                 XYProcessingHistory.CreateAndFillProcessingHistory(algoInfo,
                                                         iChromDesc, cgram);
@@ -235,8 +229,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 }
 
                 //convert out of standard units if necessary
-                IConvertibleValueContainer convertContainer = cgram;
-                m_UnitConverterMgrRef.ConvertExtractedObjectToAppUnits(convertContainer);
+                m_UnitConverterMgrRef.ConvertExtractedObjectToAppUnits(cgram);
 
                 //Perform device delay adjustment for non-MS chromatogram types
                 if (m_bDelayUsed)
@@ -492,8 +485,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
 
                     m_UnitConverterMgrRef.GetUnitsPrecisionAndType(massUnit, massDataType, out massDigits, out massPrecisionType);
 
-                    RangeCollection localRangeCollection = null;
-                    localRangeCollection = BaseConverter.ConvertBaseRangeCollectionWithClone(
+                    RangeCollection localRangeCollection = BaseConverter.ConvertBaseRangeCollectionWithClone(
                                                         mzRangeCollection,
                                                         massUnit,
                                                         massDataType,
@@ -734,9 +726,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 progressPercentage = 1;
                 m_ParentRef.NotifyFunctionProgress(ProgressStage.Begin, Resources.Reading_Chromatogram_Information,
                                             progressPercentage);
-                IBDAChromData[] bdaChromatograms = null;
-
-                bdaChromatograms = ((IBDAReadChromatogram)m_BaseDataAccessRef).GetChromatogram
+                IBDAChromData[] bdaChromatograms = ((IBDAReadChromatogram)m_BaseDataAccessRef).GetChromatogram
                                               (bdaChromFilter, bdaExcludeMassRanges);
 
                 if (bdaChromatograms != null)
@@ -769,11 +759,9 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                         //prepare the data
                         bdaChromData = bdaChromatograms[i] as BDAChromData;
 
-                        IPSetExtractChrom extractParamSetApp = null;
-
                         // to avoid unnecessary cloning we always create
                         // the wrapper with the corrected bdaChromIfc
-                        extractParamSetApp = new PSetExtractChromLw(bdaChromFilter);
+                        IPSetExtractChrom extractParamSetApp = new PSetExtractChromLw(bdaChromFilter);
 
                         // now convert the chromatogram from the internal object to App
                         cgram = CreateFillChromatogramObject(extractParamSetApp,
@@ -835,9 +823,8 @@ namespace Agilent.MassSpectrometry.DataAnalysis
         {
             IPSetExcludeMass excludeParamSet = null;
 
-            IPSetExtractChrom extractParamSetApp = null;
             IBDAChromFilter bdaChromFilter = (chromData as BDAChromData).ChromFilter.Clone();
-            extractParamSetApp = new PSetExtractChromLw(bdaChromFilter);
+            IPSetExtractChrom extractParamSetApp = new PSetExtractChromLw(bdaChromFilter);
 
             if (chromData.ChromatogramType == ChromType.TrueTIC)
             {

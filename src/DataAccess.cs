@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Data.Common;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Agilent.MassSpectrometry;
-
 
 namespace Agilent.MassSpectrometry.DataAnalysis
 {

@@ -1117,8 +1117,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                         TofSpectrum tofSpec = new TofSpectrum();
                         if (specDataClass.Calibration != null)
                         {
-                            PSetTofCalibration tofCalibration = null;
-                            tofCalibration = new PSetTofCalibration(specDataClass.Calibration);
+                            PSetTofCalibration tofCalibration = new PSetTofCalibration(specDataClass.Calibration);
                             tofCalibration.IonPolarity = specDataClass.MSOverallScanRecordInformation.IonPolarity;
                             tofSpec.Calibration = tofCalibration;
                         }
@@ -2037,9 +2036,8 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 deviceKey = deviceName + ordinalNumber;
             }
 
-            double delayValue = 0.0;
             bool bDelayFound = false;
-            delayValue = m_UnitConverterMgrRef.GetDelay(m_bMSSpectrum, deviceKey, out bDelayFound);
+            double delayValue = m_UnitConverterMgrRef.GetDelay(m_bMSSpectrum, deviceKey, out bDelayFound);
 
             if (!bDelayFound)
                 delayValue = 0.0;
