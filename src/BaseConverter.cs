@@ -360,7 +360,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                 if (psetSpec.FragmentorVoltage != null)
                     bdaSpecFilter.FragmentorVoltage = psetSpec.FragmentorVoltage.Clone();
                 if (psetSpec.CollisionEnergy != null)
-                    bdaSpecFilter.CollisionEnergy = psetSpec.CollisionEnergy;
+                    bdaSpecFilter.CollisionEnergy = psetSpec.CollisionEnergy.Clone();
                 if (psetSpec.CompensationField != null)
                     bdaSpecFilter.CompensationField = psetSpec.CompensationField.Clone();
                 if (psetSpec.DispersionField != null)
@@ -414,10 +414,10 @@ namespace Agilent.MassSpectrometry.DataAnalysis
             {
                 pset = new PSetExtractSpectrum(psetSpec as PSetExtractSpectrum);
             }
-            if (sourceSpectra != null || specDesc != null)
+            if (specDesc != null)
             {
                 pset.SpectrumType = specDesc.SpecType;
-                if (pset.SpectrumType == SpecType.WavelengthMajorSpectrum || pset.SpectrumType == SpecType.IntensityMajorSpectrum)
+                if (sourceSpectra != null && (pset.SpectrumType == SpecType.WavelengthMajorSpectrum || pset.SpectrumType == SpecType.IntensityMajorSpectrum))
                 {
                     if (sourceSpectra.DataUnits.XValueType != DataValueType.MZ &&
                         sourceSpectra.DataUnits.XValueType != DataValueType.MzFragments)

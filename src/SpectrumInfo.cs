@@ -1021,7 +1021,7 @@ namespace Agilent.MassSpectrometry.DataAnalysis
                                 ordinalNumber = (int)deviceDataRow["OrdinalNumber"];
 
                                 m_DeviceNameList.Add(deviceName);
-                                m_OrdinalNumberList.Add(psetSpectrum.OrdinalNumber);
+                                m_OrdinalNumberList.Add(ordinalNumber);
                             }
                         }
                     }
